@@ -1,0 +1,17 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.Win32;
+
+namespace QuateNo.Pw.Services;
+
+/// <summary>
+/// Values rise from None to Dev, so numeric comparisons follow this order.
+/// </summary>
+public enum LicenseTier
+{
+    None = 0,
+    Trial = 1,
+    Monthly = 2,
+    Lifetime = 3,
+    Dev = 4,
+}
