@@ -16,24 +16,17 @@ public sealed record Gateway(
     string Id,
     string Country,
     string City,
-    string Flag,
+    string CountryCode,
     string Host,
     string PublicKey,
     int Port,
     int X,
     int Y,
-    string ShortCode,
-    string ConfigSlug,
+    string TunnelName,
+    string ConfigFile,
     string RegionCode,
     NetworkTier Tier,
-    int BaseLoadPct,
-    int BaseUsers,
+    int ThroughputMbps,
+    int ConfigDownloads,
     bool Online = true
-)
-{
-    /// <summary>
-    /// Tunnel name derived from the short code.
-    /// Examples: "quateno-LIS", "quateno-NYC".
-    /// </summary>
-    public string TunnelName => "quateno-" + ShortCode;
-}
+);

@@ -5,7 +5,7 @@ using Microsoft.Win32;
 namespace QuateNo.Pw.Services;
 
 /// <summary>
-/// Values rise from None to Dev, so numeric comparisons follow this order.
+/// Values rise from None to Annual, so numeric comparisons follow this order.
 /// </summary>
 public enum LicenseTier
 {
@@ -14,4 +14,7 @@ public enum LicenseTier
     Monthly = 2,
     Lifetime = 3,
     Dev = 4,
+    AnonymousPremium = 5,
+    Semiannual = 6,
+    Annual = 7,
 }

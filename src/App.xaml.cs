@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace QuateNo.Pw;
+
+public partial class App : Application
+{
+}
