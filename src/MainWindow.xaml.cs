@@ -1049,6 +1049,9 @@ public partial class MainWindow : Window
         var relX = (pos.X / card.ActualWidth) - 0.5;
         var relY = (pos.Y / card.ActualHeight) - 0.5;
 
+        // The leave animation holds its zero angle until it is removed, which would hide the writes below.
+        skew.BeginAnimation(SkewTransform.AngleXProperty, null);
+        skew.BeginAnimation(SkewTransform.AngleYProperty, null);
         // At an edge the offset is ±0.5, giving the full ±3.5°; three quarters across gives 1.75°.
         skew.AngleX = relX * TiltMaxDegrees * 2;
         skew.AngleY = -relY * TiltMaxDegrees * 2;

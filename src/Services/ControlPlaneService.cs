@@ -78,6 +78,7 @@ namespace QuateNo.Pw.Services
             }
             catch (TaskCanceledException) { return new SessionProvisioningResult(false, "QuateNo session authorization timed out.", null, null, null, null, null, 1380, 8000); }
             catch (HttpRequestException ex) { return new SessionProvisioningResult(false, "Could not reach the QuateNo control plane: " + ex.Message, null, null, null, null, null, 1380, 8000); }
+            catch (JsonException) { return new SessionProvisioningResult(false, "Control plane returned an invalid session response.", null, null, null, null, null, 1380, 8000); }
         }
 
         public async Task<bool> WaitUntilReadyAsync(string sessionId, string sessionToken, int timeoutMs)

@@ -99,6 +99,10 @@ public sealed class ControlPlaneTests
         var refused = await controlPlane.CreateSessionAsync("", "device", CanadaFree with { Tier = NetworkTier.Premium }, ClientKey);
         Assert.Equal(new SessionProvisioningResult(false, "Premium sessions need a valid Premium license.", Mtu: 1380, ProvisioningTimeoutMs: 8000), refused);
 
+        server.Answer("POST /v1/sessions/connect", _ => (502, "<html><body>502 Bad Gateway</body></html>"));
+        var proxyError = await controlPlane.CreateSessionAsync("", "device", CanadaFree, ClientKey);
+        Assert.Equal(new SessionProvisioningResult(false, "Control plane returned an invalid session response."), proxyError);
+
         var clock = Stopwatch.StartNew();
         Assert.False(await controlPlane.WaitUntilReadyAsync("s1", "t1", 8000));
         Assert.True(clock.ElapsedMilliseconds < 1500);
