@@ -70,15 +70,15 @@ namespace QuateNo.Pw.Services
                 var result = await response.Content.ReadFromJsonAsync<ConnectSessionDto>(Json);
                 // Failure results carry an MTU of 1380 and an 8000 ms provisioning timeout as
                 // fallbacks.
-                if (result is null) return new SessionProvisioningResult(false, "Control plane returned an invalid session response.", null, null, null, null, null, 1380, 8000);
+                if (result is null) return new SessionProvisioningResult(false, "Control plane returned an invalid session response.");
                 // Success needs both a 2xx status and Ok true in the body.
-                if (!response.IsSuccessStatusCode || !result.Ok) return new SessionProvisioningResult(false, result.Message ?? $"Session authorization failed ({(int)response.StatusCode}).", null, null, null, null, null, 1380, 8000);
+                if (!response.IsSuccessStatusCode || !result.Ok) return new SessionProvisioningResult(false, result.Message ?? $"Session authorization failed ({(int)response.StatusCode}).");
 
                 return new SessionProvisioningResult(true, result.Message ?? "Session authorized.", result.SessionId, result.SessionToken, result.Endpoint, result.ServerPublicKey, result.Address, result.Mtu, result.ProvisioningTimeoutMs);
             }
-            catch (TaskCanceledException) { return new SessionProvisioningResult(false, "QuateNo session authorization timed out.", null, null, null, null, null, 1380, 8000); }
-            catch (HttpRequestException ex) { return new SessionProvisioningResult(false, "Could not reach the QuateNo control plane: " + ex.Message, null, null, null, null, null, 1380, 8000); }
-            catch (JsonException) { return new SessionProvisioningResult(false, "Control plane returned an invalid session response.", null, null, null, null, null, 1380, 8000); }
+            catch (TaskCanceledException) { return new SessionProvisioningResult(false, "QuateNo session authorization timed out."); }
+            catch (HttpRequestException ex) { return new SessionProvisioningResult(false, "Could not reach the QuateNo control plane: " + ex.Message); }
+            catch (JsonException) { return new SessionProvisioningResult(false, "Control plane returned an invalid session response."); }
         }
 
         public async Task<bool> WaitUntilReadyAsync(string sessionId, string sessionToken, int timeoutMs)
