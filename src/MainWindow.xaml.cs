@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -983,7 +982,7 @@ public partial class MainWindow : Window
         _activeSessionId = session.SessionId;
         _activeSessionToken = session.SessionToken;
 
-        SetConnectStatus($"Provisioning your private WireGuard peer…", "info");
+        SetConnectStatus("Provisioning your private WireGuard peer…", "info");
         if (!await _controlPlane.WaitUntilReadyAsync(session.SessionId, session.SessionToken, session.ProvisioningTimeoutMs))
         {
             // A session that never became ready is released before giving up.
